@@ -1,0 +1,60 @@
+using System;
+using System.Windows;
+using SelroTec.PohodaConnector.Data.Services;
+
+namespace SelroTec.PohodaConnector.WpfComponents.Windows
+{
+    /// <summary>
+    /// Interaction logic for PohodaJobsWindow.xaml
+    /// </summary>
+    public partial class PohodaJobsWindow : Window
+    {
+        private delegate void JobsContentChangedEvent();
+
+        public PohodaJobsWindow()
+        {
+            InitializeComponent();
+            // Subscribes to a static event; the handler is never removed, so the closed window
+            // stays reachable from GlobalApp and keeps reloading.
+            GlobalApp.JobscontentChanged += JobsContentChanged;
+            ReloadJobs();
+        }
+
+        private void JobsContentChanged(object sender, EventArgs e)
+        {
+            ReloadJobs();
+        }
+
+        /// <summary>
+        /// May be called from a background thread via JobscontentChanged; it then marshals itself
+        /// onto the UI thread. Failures are swallowed, leaving the previous list shown.
+        /// </summary>
+        private void ReloadJobs()
+        {
+            try
+            {
+                if (this.Dispatcher.CheckAccess())
+                {
+                    PohodaJobRecordService service = new PohodaJobRecordService();
+                    var queueItems = service.GetLastRecords();
+                    // Rebuilds the list from scratch: header row first, then one JobControl per
+                    // record in the order the service returns them.
+                    LbQueueItems.Items.Clear();
+                    LbQueueItems.Items.Add(new JobControl(null));
+                    foreach (var item in queueItems)
+                    {
+                        LbQueueItems.Items.Add(new JobControl(item));
+                    }
+                }
+                else
+                    this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new JobsContentChangedEvent(ReloadJobs));
+            }
+            catch (Exception ex) { }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}
