@@ -19,7 +19,7 @@ namespace Welsalor.DbManager
         /// <param name="itemsPerPage">The maximum number of items per page</param>
         /// <param name="totalItems">The total number of items across all pages</param>
         /// <param name="context">The context to use on any webpage controls</param>
-        public PagedList(List<T> items, int currentPage, int itemsPerPage, int totalItems, object context) {
+        public PagedList(List<T> items, int currentPage, int itemsPerPage, int totalItems, object context = null) {
             // Items are kept as given, not copied.
             Items = items;
             CurrentPage = currentPage;

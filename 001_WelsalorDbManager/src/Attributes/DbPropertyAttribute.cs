@@ -1,0 +1,15 @@
+using System;
+
+namespace Welsalor.DbManager.Attributes
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class DbPropertyAttribute : Attribute
+    {
+        public string ColumnName { get; set; }
+
+        public DbPropertyAttribute(string columnName)
+        {
+            ColumnName = columnName;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Welsalor.DbManager.DataSource.SupportClasses
+{
+    public abstract class FilterDescriptorBase : IFilterDescriptor
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Welsalor.DbManager.Enums
+{
+    public enum FilterCompositionLogicalOperator
+    {
+        And,
+        Or
+    }
+}
