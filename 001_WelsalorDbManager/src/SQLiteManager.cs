@@ -366,9 +366,8 @@ namespace Welsalor.DbManager
                     var rowId = command.ExecuteScalar();
                     if (primaryProp != null && rowId != null)
                     {
-                        // rowId comes back as a long; setting it on an int property throws, so the
-                        // insert stands but the call returns false.
-                        primaryProp.SetValue(entity, rowId);
+                        // rowId comes back as a long; it is converted to the key's own type.
+                        primaryProp.SetValue(entity, Convert.ChangeType(rowId, primaryProp.PropertyType));
                     }
                 }
 
@@ -481,9 +480,10 @@ namespace Welsalor.DbManager
                     sqlParams.ForEach(p => command.Parameters.Add(p));
                     command.ExecuteNonQuery();
                 }
-                // The key is set to -1 after the delete to mark the entity as removed; with no
-                // primary-key property this line throws after the statement has run.
-                primaryProp.SetValue(entity, -1);
+                // The key is set to -1, in the key's own type, after the delete to mark the entity
+                // as removed; with no primary-key property this line throws after the statement
+                // has run.
+                primaryProp.SetValue(entity, Convert.ChangeType(-1, primaryProp.PropertyType));
             }
             catch (Exception ex)
             {
