@@ -1130,10 +1130,8 @@ namespace Welsalor.DbManager
                 List<SqlParameter> parameters;
                 var result = GetInsertSql(entity, out primaryPropertyInfo, out parameters);
 
-                // If GetInsertSql failed, Data is null and this line throws before the Success
-                // check below. The exception is caught and reported as a failure.
-                sql = result.Data.ToString();
                 if (!result.Success) return result;
+                sql = result.Data.ToString();
 
                 LastSql = sql;
 
@@ -1251,10 +1249,8 @@ namespace Welsalor.DbManager
                 List<SqlParameter> parameters;
                 var result = GetUpdateSql(entity, out parameters);
 
-                // As in InsertEntity, a failed build gives a null Data and this line throws before
-                // Success is checked.
-                sql = result.Data.ToString();
                 if (!result.Success) return result;
+                sql = result.Data.ToString();
 
                 LastSql = sql;
 
@@ -1347,10 +1343,9 @@ namespace Welsalor.DbManager
                     }
                 }
 
-                // After the delete, the key is set to -1 to mark the entity as gone. This only
-                // works for an int key property. For other key types SetValue throws, and the row
-                // is already deleted when that happens.
-                primInfo.SetValue(entity, -1);
+                // After the delete, the key is set to -1, in the key's own type, to mark the entity
+                // as gone.
+                primInfo.SetValue(entity, Convert.ChangeType(-1, primInfo.PropertyType));
             }
             catch (Exception ex)
             {
@@ -2246,40 +2241,39 @@ GO
             }
             else if (prop.PropertyType == typeof (double))
             {
-                // double maps to SQL real and float maps to SQL float. These are the mappings the
-                // generated scripts rely on.
-                dataTypeVal = String.Format("[{0}]", "real");
+                // double maps to SQL float and float maps to SQL real, the types SQL Server reads
+                // back as Double and Single.
+                dataTypeVal = String.Format("[{0}]", "float");
                 nullableVal = "NOT NULL";
             }
             else if (prop.PropertyType == typeof (double?))
             {
-                dataTypeVal = String.Format("[{0}]", "real");
+                dataTypeVal = String.Format("[{0}]", "float");
                 nullableVal = "NULL";
             }
             else if (prop.PropertyType == typeof(decimal))
             {
-                // Without a configuration attribute, decimal gets (-1, -1) for precision and
-                // scale.
-                int precision = (conAttr == null ? -1 : conAttr.DecimalPrecision);
-                int scale = (conAttr == null ? -1 : conAttr.DecimalScale);
+                // Without a configuration attribute, decimal gets the attribute's defaults, (18, 2).
+                int precision = (conAttr == null ? 18 : conAttr.DecimalPrecision);
+                int scale = (conAttr == null ? 2 : conAttr.DecimalScale);
                 dataTypeVal = String.Format("[{0}]({1}, {2})", "decimal", precision, scale);
                 nullableVal = "NOT NULL";
             }
             else if (prop.PropertyType == typeof(decimal?))
             {
-                int precision = (conAttr == null ? -1 : conAttr.DecimalPrecision);
-                int scale = (conAttr == null ? -1 : conAttr.DecimalScale);
+                int precision = (conAttr == null ? 18 : conAttr.DecimalPrecision);
+                int scale = (conAttr == null ? 2 : conAttr.DecimalScale);
                 dataTypeVal = String.Format("[{0}]({1}, {2})", "decimal", precision, scale);
                 nullableVal = "NULL";
             }
             else if (prop.PropertyType == typeof(float))
             {
-                dataTypeVal = String.Format("[{0}]", "float");
+                dataTypeVal = String.Format("[{0}]", "real");
                 nullableVal = "NOT NULL";
             }
             else if (prop.PropertyType == typeof(float?))
             {
-                dataTypeVal = String.Format("[{0}]", "float");
+                dataTypeVal = String.Format("[{0}]", "real");
                 nullableVal = "NULL";
             }
 

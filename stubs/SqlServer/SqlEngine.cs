@@ -102,7 +102,9 @@ namespace SqlServerStandIn
             if (tokens[index].Is("SET"))
                 return index + 1 < tokens.Count && tokens[index + 1].Is("IDENTITY_INSERT");
             // ON DELETE / ON UPDATE of a foreign key, and UNION SELECT, go on the same statement.
-            return StatementStarts.Any(tokens[index].Is) && !previous.Is("ON") && !previous.Is("UNION") && !previous.Is("ALL");
+            if (previous.Is("ON") && (tokens[index].Is("DELETE") || tokens[index].Is("UPDATE")))
+                return false;
+            return StatementStarts.Any(tokens[index].Is) && !previous.Is("UNION") && !previous.Is("ALL");
         }
 
         private static int Closing(List<Token> tokens, int open)
