@@ -84,12 +84,8 @@ namespace SqlServerStandIn
                                 Send(stream, LoginReply(message));
                                 break;
                             case PacketSqlBatch:
-                                Send(stream, Execute(Batch(message), new Dictionary<string, object>(), false));
-                                break;
                             case PacketRpc:
-                                Dictionary<string, object> parameters;
-                                var sql = Rpc(message, out parameters);
-                                Send(stream, Execute(sql, parameters, true));
+                                Send(stream, Execute(message, type == PacketRpc));
                                 break;
                             case PacketAttention:
                                 var attention = new TdsWriter();
@@ -105,18 +101,20 @@ namespace SqlServerStandIn
             }
         }
 
-        private byte[] Execute(string sql, Dictionary<string, object> parameters, bool rpc)
+        private byte[] Execute(byte[] message, bool rpc)
         {
             var writer = new TdsWriter();
             var inProcDone = rpc ? TdsWriter.TokenDoneInProc : TdsWriter.TokenDone;
             try
             {
+                var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                var sql = rpc ? Rpc(message, parameters) : Batch(message);
                 foreach (var result in _engine.Run(sql, parameters))
                 {
                     if (result.Names != null)
                         writer.ResultSet(result);
                     var count = result.Names != null ? result.Rows.Count : result.RecordsAffected;
-                    writer.Done(inProcDone, (ushort)(count >= 0 ? 0x11 : 0x01), (ushort)(result.Names != null ? 0xC1 : 0), count);
+                    writer.Done(inProcDone, (ushort)(count >= 0 ? 0x11 : 0x01), (ushort)(result.Names != null ? 0xC1 : 0), Math.Max(count, 0));
                 }
                 writer.Done(rpc ? TdsWriter.TokenDoneProc : TdsWriter.TokenDone, 0, 0, 0);
             }
@@ -171,7 +169,7 @@ namespace SqlServerStandIn
         /// <summary>
         /// sp_executesql: the statement, the declarations, then each parameter by name.
         /// </summary>
-        private static string Rpc(byte[] message, out Dictionary<string, object> parameters)
+        private static string Rpc(byte[] message, Dictionary<string, object> parameters)
         {
             var reader = new TdsReader(message, BitConverter.ToInt32(message, 0));
             var nameLength = reader.UShort();
@@ -189,7 +187,6 @@ namespace SqlServerStandIn
             }
             reader.UShort();
 
-            parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             string sql = null;
             var index = 0;
             while (!reader.AtEnd)
