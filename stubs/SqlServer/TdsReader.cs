@@ -93,11 +93,6 @@ namespace SqlServerStandIn
                     Byte();
                     var length = Byte();
                     if (length == 0) return DBNull.Value;
-                    if (length == 4)
-                    {
-                        var smallDays = UShort();
-                        return new DateTime(1900, 1, 1).AddDays(smallDays).AddMinutes(UShort());
-                    }
                     var days = Int();
                     var ticks = (uint)Int();
                     return new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks * (TimeSpan.TicksPerSecond / 300.0)));
@@ -123,34 +118,26 @@ namespace SqlServerStandIn
                     return new Guid(Bytes(16));
                 }
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
                 case 0xA7: // BIGVARCHAR
-                case 0xAF: // BIGCHAR
                 {
                     var maxLength = UShort();
                     Bytes(5);
                     var value = maxLength == 0xFFFF ? Plp() : VarBytes();
                     if (value == null) return DBNull.Value;
-                    return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(value) : Encoding.GetEncoding(1252).GetString(value);
+                    return type == 0xE7 ? Encoding.Unicode.GetString(value) : Encoding.GetEncoding(1252).GetString(value);
                 }
                 case 0xA5: // BIGVARBIN
-                case 0xAD: // BIGBINARY
                 {
                     var maxLength = UShort();
                     var value = maxLength == 0xFFFF ? Plp() : VarBytes();
                     return value ?? (object)DBNull.Value;
                 }
-                case 0x63: // NTEXT
-                case 0x23: // TEXT
-                case 0x22: // IMAGE
+                case 0x63: // NTEXT, a statement of over 4000 characters
                 {
                     Int();
-                    if (type != 0x22) Bytes(5);
+                    Bytes(5);
                     var length = Int();
-                    if (length < 0) return DBNull.Value;
-                    var value = Bytes(length);
-                    if (type == 0x22) return value;
-                    return type == 0x63 ? Encoding.Unicode.GetString(value) : Encoding.GetEncoding(1252).GetString(value);
+                    return length < 0 ? (object)DBNull.Value : Encoding.Unicode.GetString(Bytes(length));
                 }
             }
             throw new NotSupportedException("Nepodporovaný typ parametru 0x" + type.ToString("X2") + ".");
