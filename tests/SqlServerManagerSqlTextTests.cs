@@ -73,6 +73,10 @@ namespace BackEnd.Tests
             var sql = _manager.GetPageSql("SELECT [Id], [Name] FROM [Person] WHERE [Id] > 1 ORDER BY [Id]", 2, 10);
 
             Assert.Equal(" OFFSET 20 ROWS FETCH NEXT 10 ROWS ONLY;  ;SELECT COUNT(*) as TotalItems FROM [Person] WHERE [Id] > 1 ", sql);
+
+            var fromColumn = _manager.GetPageSql("SELECT * FROM [Person] WHERE [ValidFrom] > @ValidFrom ORDER BY [ValidFrom]", 0, 10);
+
+            Assert.EndsWith(";SELECT COUNT(*) as TotalItems FROM [Person] WHERE [ValidFrom] > @ValidFrom ", fromColumn);
         }
     }
 }

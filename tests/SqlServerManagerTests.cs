@@ -180,6 +180,9 @@ namespace BackEnd.Tests
             var again = NewPerson("Jana", 99);
             Assert.True(_db.AddEntityIfNotExists(again, p => p.Name).Success);
             Assert.Equal(first.Id, again.Id);
+            var nullScore = NewPerson("Nula", 5);
+            Assert.True(_db.AddEntityIfNotExists(nullScore, p => p.Score).Success);
+            Assert.Equal(first.Id, nullScore.Id);
             Assert.Equal(1, _db.GetScalarInt("SELECT COUNT(*) FROM [Person]", -1));
 
             var upsert = NewPerson("Petr", 40);

@@ -98,10 +98,12 @@ namespace Welsalor.DbManager
             //attention - never cache null condition -> always execute the function to get the data
             //if results are null, we would have to check always in the cache, what we prefer to avoid
             var returnValue = default(T);
+            // Stays true until this call flags the key itself, so only the caller that added the
+            // flag removes it.
+            bool itemSetAfterLock = true;
             // Only one caller per key runs acquire at a time; others wait on _locker until that
             // load finishes, then read the cached value.
             try {
-                bool itemSetAfterLock;
                 lock (_locker) {
                     //key is being cached currently - we will wait until it's finished, then the item should be in the cache and not null
                     while (_cachingQueue.Any(cq => cq.Key == key)) {
@@ -135,7 +137,8 @@ namespace Welsalor.DbManager
                 lock (_locker) {
                     // Runs even when acquire throws, so waiting callers are always released and
                     // the key can be loaded again.
-                    _cachingQueue.RemoveAll(cq => cq.Key == key);
+                    if (!itemSetAfterLock)
+                        _cachingQueue.RemoveAll(cq => cq.Key == key);
 
                     //tell everyone the cache flag was removed
                     Monitor.PulseAll(_locker);
@@ -147,7 +150,7 @@ namespace Welsalor.DbManager
         public static string GetCommandString(SqlCommand command) {
             var sql = command.CommandText;
             foreach (SqlParameter parameter in command.Parameters) {
-                sql = sql.Replace("@" + parameter.ParameterName, parameter.Value.ToString());
+                sql = sql.Replace("@" + parameter.ParameterName, Convert.ToString(parameter.Value));
             }
 
             return sql;

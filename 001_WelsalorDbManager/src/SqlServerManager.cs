@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Configuration;
 using System.Web.UI.WebControls;
 using Welsalor.DbManager.Attributes;
@@ -617,13 +618,17 @@ namespace Welsalor.DbManager
                         }
 
                         var value = prop.GetValue(item, null);
-                        where += " AND [" + columnName + "]=@" + columnName + "_pri";
-                        // A null identifier is sent as DBNull and compared with =. That comparison
-                        // is not true in SQL Server, so a null identifier never matches an
-                        // existing row.
-                        if (value == null)
-                            value = DBNull.Value;
-                        pList.Add(new SqlParameter(columnName + "_pri", value));
+                        // A null identifier becomes IS NULL, since = never matches NULL in SQL
+                        // Server.
+                        if (value != null)
+                        {
+                            where += " AND [" + columnName + "]=@" + columnName + "_pri";
+                            pList.Add(new SqlParameter(columnName + "_pri", value));
+                        }
+                        else
+                        {
+                            where += " AND [" + columnName + "] IS NULL ";
+                        }
                     }
 
                     // Both branches end with a SELECT of the key. The INSERT part ends with
@@ -803,8 +808,8 @@ namespace Welsalor.DbManager
                         }
 
                         var value = prop.GetValue(item, null);
-                        // Unlike AddEntityIfNotExists, a null identifier becomes IS NULL here, so
-                        // rows with nulls can be matched and updated.
+                        // As in AddEntityIfNotExists, a null identifier becomes IS NULL, so rows
+                        // with nulls can be matched and updated.
                         if (value != null)
                         {
                             where += " AND [" + columnName + "]=@" + columnName + "_pri";
@@ -1573,11 +1578,13 @@ namespace Welsalor.DbManager
         public virtual string GetPageSql(string sql, int currentPage, int itemsPerPage)
         {            
             string fromStr = "/*PAGEDTOTAL*/FROM";
-            if (sql.IndexOf(fromStr, StringComparison.OrdinalIgnoreCase) == -1)
-                fromStr = "FROM";
-            // The search is case-insensitive and uses LastIndexOf. A nested FROM that comes after
-            // the main one therefore cuts the count query short unless the marker is used.
-            string totalSql = sql.Substring(sql.LastIndexOf(fromStr, StringComparison.OrdinalIgnoreCase));
+            int fromIndex = sql.LastIndexOf(fromStr, StringComparison.OrdinalIgnoreCase);
+            // Without the marker, the last FROM keyword is taken, case-insensitively; a FROM inside
+            // a name such as [ValidFrom] or @ValidFrom is passed over. A nested FROM that comes
+            // after the main one therefore cuts the count query short unless the marker is used.
+            if (fromIndex == -1)
+                fromIndex = Regex.Match(sql, @"(?<![\w@\[])FROM(?![\w\]])", RegexOptions.IgnoreCase | RegexOptions.RightToLeft).Index;
+            string totalSql = sql.Substring(fromIndex);
             // The count query keeps everything up to the last ORDER BY, because SQL Server rejects
             // ORDER BY in a plain COUNT query. If there is no ORDER BY, LastIndexOf returns -1 and
             // Substring throws.
