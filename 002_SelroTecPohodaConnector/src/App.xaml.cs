@@ -138,6 +138,7 @@ namespace SelroTec.PohodaConnector
             if (!aPohodaJobRecordService.InsertPohodaJobRecord(record))
             {
                 MessageBox.Show("Datový přenos se nepodařilo založit." + aPohodaJobRecordService.GetLastException(), "Chyba SQL", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             GlobalApp.ShowTooltipMessage("Datový přenos byl zařazen do fronty ke zpracování.");

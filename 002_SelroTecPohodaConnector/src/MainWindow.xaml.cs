@@ -112,7 +112,9 @@ namespace SelroTec.PohodaConnector
                 if (this.Dispatcher.CheckAccess())
                 {
                     string entryApp = Assembly.GetEntryAssembly().Location;
+                    var previousIcon = _notifyIcon.Icon;
                     _notifyIcon.Icon = new System.Drawing.Icon(System.IO.Path.Combine(Path.GetDirectoryName(entryApp), "connector-active.ico"));
+                    previousIcon.Dispose();
                 }
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new NoParamEvent(SetIconAsWorking));
@@ -126,7 +128,9 @@ namespace SelroTec.PohodaConnector
                 if (this.Dispatcher.CheckAccess())
                 {
                     string entryApp = Assembly.GetEntryAssembly().Location;
+                    var previousIcon = _notifyIcon.Icon;
                     _notifyIcon.Icon = new System.Drawing.Icon(System.IO.Path.Combine(Path.GetDirectoryName(entryApp), "connector.ico"));
+                    previousIcon.Dispose();
                 }
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new NoParamEvent(SetIconAsReady));

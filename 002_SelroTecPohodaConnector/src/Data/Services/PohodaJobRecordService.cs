@@ -47,6 +47,7 @@ namespace SelroTec.PohodaConnector.Data.Services
             if(!this.UpdatePohodaJobRecord(record))
             {
                 MessageBox.Show("Při ukládání datového přenosu nastala chyba. " + this.GetLastException() );
+                callback(false, null);
                 return;
             }
 
@@ -99,15 +100,20 @@ namespace SelroTec.PohodaConnector.Data.Services
                 sw.Write(record.XmlRequest);
             }
 
-            this.CreateIni(requestFile, responseFile, iniPath, record.CheckDuplicity, record.PohodaDb);
+            if (!this.CreateIni(requestFile, responseFile, iniPath, record.CheckDuplicity, record.PohodaDb))
+            {
+                callback(false, null);
+                return;
+            }
 
           
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = pohodaExePath;
             info.Arguments = $"/xml \"{pohodaLogin}\" \"{pohodPassword}\" \"{iniPath}\"";
+            // last.bat stays in the app data folder, so the password is not written into it.
             using (StreamWriter sw = new StreamWriter(Path.Combine(GetBaseAppAppDataPath(), "last.bat"), false))
             {
-                sw.Write("\"" + info.FileName + "\"" + info.Arguments);
+                sw.Write("\"" + info.FileName + "\"" + $"/xml \"{pohodaLogin}\" \"*****\" \"{iniPath}\"");
             }
 
             try

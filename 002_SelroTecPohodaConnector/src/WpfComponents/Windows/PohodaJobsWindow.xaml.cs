@@ -14,9 +14,9 @@ namespace SelroTec.PohodaConnector.WpfComponents.Windows
         public PohodaJobsWindow()
         {
             InitializeComponent();
-            // Subscribes to a static event; the handler is never removed, so the closed window
-            // stays reachable from GlobalApp and keeps reloading.
+            // Subscribes to a static event; the handler is removed when the window closes.
             GlobalApp.JobscontentChanged += JobsContentChanged;
+            Closed += (sender, e) => GlobalApp.JobscontentChanged -= JobsContentChanged;
             ReloadJobs();
         }
 
@@ -27,7 +27,7 @@ namespace SelroTec.PohodaConnector.WpfComponents.Windows
 
         /// <summary>
         /// May be called from a background thread via JobscontentChanged; it then marshals itself
-        /// onto the UI thread. Failures are swallowed, leaving the previous list shown.
+        /// onto the UI thread. A failure is shown in a message box, leaving the previous list shown.
         /// </summary>
         private void ReloadJobs()
         {
@@ -49,7 +49,7 @@ namespace SelroTec.PohodaConnector.WpfComponents.Windows
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new JobsContentChangedEvent(ReloadJobs));
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show("Při načítání datových přenosů nastala chyba. " + ex.Message); }
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
