@@ -52,8 +52,8 @@ namespace BackEnd.Tests
             new BaseService().EnsureDbSchema();
             var settings = new SettingService();
 
-            Assert.True(settings.SetSettingValue(SettingService.SetingKeyBaseUrl, "http://a"));
-            Assert.True(settings.SetSettingValue(SettingService.SetingKeyBaseUrl, "http://b"));
+            Assert.True(settings.SetSettingValue(SettingService.SettingKeyBaseUrl, "http://a"));
+            Assert.True(settings.SetSettingValue(SettingService.SettingKeyBaseUrl, "http://b"));
 
             Assert.Equal("http://b", settings.GetSettingValueByKey(" BaseUrl "));
             Assert.Equal(1L, settings.Db.GetScalar("SELECT COUNT(*) FROM [Setting]"));

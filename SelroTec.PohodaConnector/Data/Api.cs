@@ -207,7 +207,7 @@ namespace SelroTec.PohodaConnector.Data
         public bool SavePohodaJobResult(PohodaJobRecord record)
         {
             SettingService srv = new SettingService();
-            string url = srv.GetSettingValueByKey(SettingService.SetingKeyBaseUrl);
+            string url = srv.GetSettingValueByKey(SettingService.SettingKeyBaseUrl);
             if( string.IsNullOrWhiteSpace(url))
             {
                 return false;

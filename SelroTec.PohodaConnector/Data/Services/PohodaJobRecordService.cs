@@ -55,11 +55,11 @@ namespace SelroTec.PohodaConnector.Data.Services
             GlobalApp.FirePohodaJobsChanged();
 
             SettingService srv = new SettingService();
-            var pohodaExePath = srv.GetSettingValueByKey(SettingService.SetingKeyPhodaExePath);
-            var pohodaLogin = srv.GetSettingValueByKey(SettingService.SettngKeyPohodaLogin);
-            var pohodPassword = srv.GetSettingValueByKey(SettingService.SettingKeyPohodaPassword);
+            var pohodaExePath = srv.GetSettingValueByKey(SettingService.SettingKeyPohodaExePath);
+            var pohodaLogin = srv.GetSettingValueByKey(SettingService.SettingKeyPohodaLogin);
+            var pohodaPassword = srv.GetSettingValueByKey(SettingService.SettingKeyPohodaPassword);
 
-            if ( string.IsNullOrWhiteSpace(pohodaExePath) || string.IsNullOrWhiteSpace(pohodaLogin) || string.IsNullOrWhiteSpace(pohodPassword) )
+            if ( string.IsNullOrWhiteSpace(pohodaExePath) || string.IsNullOrWhiteSpace(pohodaLogin) || string.IsNullOrWhiteSpace(pohodaPassword) )
             {
                 callback(false, null);
                 return;
@@ -109,7 +109,7 @@ namespace SelroTec.PohodaConnector.Data.Services
           
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = pohodaExePath;
-            info.Arguments = $"/xml \"{pohodaLogin}\" \"{pohodPassword}\" \"{iniPath}\"";
+            info.Arguments = $"/xml \"{pohodaLogin}\" \"{pohodaPassword}\" \"{iniPath}\"";
             // last.bat stays in the app data folder, so the password is not written into it.
             using (StreamWriter sw = new StreamWriter(Path.Combine(GetBaseAppAppDataPath(), "last.bat"), false))
             {

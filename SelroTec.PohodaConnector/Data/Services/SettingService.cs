@@ -7,9 +7,9 @@ namespace SelroTec.PohodaConnector.Data.Services
 {
     public class SettingService : BaseService
     {
-        public const string SetingKeyBaseUrl = "BaseUrl";
-        public const string SetingKeyPhodaExePath = "PohodaExePath";
-        public const string SettngKeyPohodaLogin = "PohodaLogin";
+        public const string SettingKeyBaseUrl = "BaseUrl";
+        public const string SettingKeyPohodaExePath = "PohodaExePath";
+        public const string SettingKeyPohodaLogin = "PohodaLogin";
         public const string SettingKeyPohodaPassword = "PohodaPassword";
 
         public string GetSettingValueByKey(string key)
