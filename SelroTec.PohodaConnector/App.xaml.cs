@@ -94,7 +94,7 @@ namespace SelroTec.PohodaConnector
 
 
 
-        private void SaveNewRecord(string prelogiGuid)
+        private void SaveNewRecord(string preloginToken)
         {
             var aSettingService = new SettingService();
             var aBaseUrl = aSettingService.GetSettingValueByKey("BaseUrl");
@@ -105,14 +105,14 @@ namespace SelroTec.PohodaConnector
 
                 // The settings window gets this method and the token so the token is not lost
                 // while settings are entered.
-                var aWin = new SettingWindow(SaveNewRecord, prelogiGuid);
+                var aWin = new SettingWindow(SaveNewRecord, preloginToken);
                 aWin.Show();
 
                 return;
             }
 
             var aApiService = new Data.Api();
-            aApiService.GetJwtFromPreloginToken(aBaseUrl, prelogiGuid, GetPohodaJobFromApi);
+            aApiService.GetJwtFromPreloginToken(aBaseUrl, preloginToken, GetPohodaJobFromApi);
         }
 
         private void GetPohodaJobFromApi(string jwt)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows;
@@ -39,8 +38,6 @@ namespace SelroTec.PohodaConnector
             _notifyIcon.Icon = new System.Drawing.Icon(System.IO.Path.Combine(Path.GetDirectoryName(entryApp), "connector.ico"));
             _notifyIcon.Visible = true;
 
-            _ = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            
             // Title is shared by every balloon, so only BalloonTipText changes per message.
             _notifyIcon.BalloonTipTitle = "ElraTo Pohoda Connector";
 
@@ -98,7 +95,7 @@ namespace SelroTec.PohodaConnector
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new ShowToolTipEvent(ShowToolTip), message);
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         /// <summary>
@@ -119,7 +116,7 @@ namespace SelroTec.PohodaConnector
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new NoParamEvent(SetIconAsWorking));
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
         public void SetIconAsReady()
         {
@@ -135,7 +132,7 @@ namespace SelroTec.PohodaConnector
                 else
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new NoParamEvent(SetIconAsReady));
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         void notifyIcon_Click(object sender, EventArgs e)
