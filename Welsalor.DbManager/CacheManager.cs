@@ -109,7 +109,7 @@ namespace Welsalor.DbManager
                     while (_cachingQueue.Any(cq => cq.Key == key)) {
                         // Wait releases the lock while blocked and reacquires it before the queue
                         // is checked again.
-                        Monitor .Wait(_locker);
+                        Monitor.Wait(_locker);
                     }
 
                     //item is null if no cache item uses its key or an expired and null cache item with this key exists 
