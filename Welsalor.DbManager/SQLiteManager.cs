@@ -160,13 +160,13 @@ namespace Welsalor.DbManager
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
                             PropertyInfo[] properties = typeof(T).GetProperties();
-                            string entityName = reader.GetName(i);
+                            string columnName = reader.GetName(i);
                             // Columns map by DbProperty column name first, then by primary-key
                             // column name; unmatched columns are skipped.
-                            PropertyInfo prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault() != null && ((DbPropertyAttribute)p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault()).ColumnName == entityName);
+                            PropertyInfo prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault() != null && ((DbPropertyAttribute)p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault()).ColumnName == columnName);
                             if (prop == null)
                             {
-                                prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault() != null && ((DbPrimaryPropertyAttribute)p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault()).ColumnName == entityName);
+                                prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault() != null && ((DbPrimaryPropertyAttribute)p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault()).ColumnName == columnName);
                             }
 
                             if (prop != null)
@@ -221,7 +221,7 @@ namespace Welsalor.DbManager
         /// <returns>All rows returned, resulting in a single instance of the specified entity</returns>
         public PagedList<T> GetEntityListPaged<T>(string sql, int currentPage, int itemsPerPage, params DbParam[] parameters) where T : class
         {
-            var pagedentites = new List<T>();
+            var pagedEntities = new List<T>();
             try
             {
                 int totalRecords = 0;
@@ -234,7 +234,7 @@ namespace Welsalor.DbManager
                         {
                             T entity = (T)Activator.CreateInstance(typeof(T));
                             FillProperties(entity, reader);
-                            pagedentites.Add(entity);
+                            pagedEntities.Add(entity);
                         }
 
                         // The total comes from a second result set whose first row must have a
@@ -245,14 +245,14 @@ namespace Welsalor.DbManager
                         }
                     }
                 }
-                return new PagedList<T>(pagedentites, currentPage, itemsPerPage, totalRecords, null);
+                return new PagedList<T>(pagedEntities, currentPage, itemsPerPage, totalRecords, null);
             }
             catch (Exception ex)
             {
                 LastException = ex;
                 // On error the list read so far is returned, with its count standing in for the
                 // total.
-                return new PagedList<T>(pagedentites, currentPage, itemsPerPage, pagedentites.Count, null);
+                return new PagedList<T>(pagedEntities, currentPage, itemsPerPage, pagedEntities.Count, null);
             }
 
         }
@@ -300,11 +300,11 @@ namespace Welsalor.DbManager
             for (int i = 0; i < reader.FieldCount; i++)
             {
                 PropertyInfo[] properties = typeof(T).GetProperties();
-                string entityName = reader.GetName(i);
-                var prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault() != null && ((DbPropertyAttribute)p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault()).ColumnName == entityName);
+                string columnName = reader.GetName(i);
+                var prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault() != null && ((DbPropertyAttribute)p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault()).ColumnName == columnName);
                 if (prop == null)
                 {
-                    prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault() != null && ((DbPrimaryPropertyAttribute)p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault()).ColumnName == entityName);
+                    prop = properties.FirstOrDefault(p => p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault() != null && ((DbPrimaryPropertyAttribute)p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault()).ColumnName == columnName);
                 }
 
                 if (prop != null)

@@ -16,10 +16,6 @@ using Welsalor.DbManager.Extensions;
 using Welsalor.DbManager.Props;
 using System.Linq;
 using Welsalor.DbManager.DataSource.SupportClasses;
-using Activator = System.Activator;
-using DBNull = System.DBNull;
-using StringComparison = System.StringComparison;
-using Type = System.Type;
 
 namespace Welsalor.DbManager
 {
@@ -441,7 +437,7 @@ namespace Welsalor.DbManager
             if (entities.Length == 0) return new ExecutionResult() {Success = true, ShortMessage = "Řetězec entit je prázdný!"};
             int ix = 0;
             string sql = "";
-            List<T> entititesToUpdate = new List<T>();
+            List<T> entitiesToUpdate = new List<T>();
             List<SqlParameter> allParams = new List<SqlParameter>();
             foreach (var entity in entities)
             {
@@ -463,7 +459,7 @@ namespace Welsalor.DbManager
                             // to queue the update, so the loop stops there.
                             if (!Equals(entityInCodeValue, entityValueInTable))
                             {
-                                entititesToUpdate.Add(entity);
+                                entitiesToUpdate.Add(entity);
                                 break;
                             }
                         }
@@ -514,7 +510,7 @@ namespace Welsalor.DbManager
             }
             // Updates run only after the insert batch, each through UpdateEntity. Their failures
             // are reported through DelegateException and are not reflected in the returned result.
-            foreach (T e in entititesToUpdate)
+            foreach (T e in entitiesToUpdate)
             {
                 UpdateEntity(e);
             }
@@ -581,12 +577,12 @@ namespace Welsalor.DbManager
                 foreach (var item in entities)
                 {
                     List<SqlParameter> pList;
-                    PropertyInfo sqlParameter;
+                    PropertyInfo primaryPropertyInfo;
 
                     // The key is left out of the insert unless it is a string, so an identity
                     // column fills it. Every entity reuses the _ins suffix, which is safe because
                     // each one runs as its own command.
-                    var insertResult = GetInsertSql(item, out sqlParameter, out pList, "_ins", false);
+                    var insertResult = GetInsertSql(item, out primaryPropertyInfo, out pList, "_ins", false);
                     if (!insertResult.Success) return insertResult;
                     // WHERE 1=1 lets each identifier condition be appended as AND. With no
                     // identifier expressions, any row in the table counts as a match.
@@ -667,9 +663,9 @@ namespace Welsalor.DbManager
                             // Only int key properties are written back. A NULL from SCOPE_IDENTITY
                             // comes back as DBNull, not null, and Convert.ToInt32 then throws.
                             // That exception is caught and returned as a failure.
-                            if (sqlParameter != null && id != null && sqlParameter.PropertyType == typeof(int))
+                            if (primaryPropertyInfo != null && id != null && primaryPropertyInfo.PropertyType == typeof(int))
                             {
-                                sqlParameter.SetValue(item, Convert.ToInt32(id));
+                                primaryPropertyInfo.SetValue(item, Convert.ToInt32(id));
                             }
                         }
                     }
@@ -768,9 +764,9 @@ namespace Welsalor.DbManager
                 foreach (var item in entities)
                 {
                     List<SqlParameter> pList;
-                    PropertyInfo sqlParameter;
+                    PropertyInfo primaryPropertyInfo;
 
-                    var insertResult = GetInsertSql(item, out sqlParameter, out pList, "_ins", false);
+                    var insertResult = GetInsertSql(item, out primaryPropertyInfo, out pList, "_ins", false);
                     if (!insertResult.Success) return insertResult;
 
                     List<SqlParameter> pUpdateList;
@@ -854,9 +850,9 @@ namespace Welsalor.DbManager
 
                             object id = cmd.ExecuteScalar();
 
-                            if (sqlParameter != null && id != null && sqlParameter.PropertyType == typeof(int))
+                            if (primaryPropertyInfo != null && id != null && primaryPropertyInfo.PropertyType == typeof(int))
                             {
-                                sqlParameter.SetValue(item, Convert.ToInt32(id));
+                                primaryPropertyInfo.SetValue(item, Convert.ToInt32(id));
                             }
                         }
                     }
@@ -1545,7 +1541,7 @@ namespace Welsalor.DbManager
                             while (dr.Read())
                             {
                                 T entity = (T)Activator.CreateInstance(typeof(T));
-                                FillProperties2(entity, dr, container);
+                                FillPropertiesByContainer(entity, dr, container);
                                 items.Add(entity);
                             }
                         }
@@ -1590,9 +1586,9 @@ namespace Welsalor.DbManager
             // Substring throws.
             totalSql = totalSql.Substring(0, totalSql.ToUpper().LastIndexOf("ORDER BY", StringComparison.OrdinalIgnoreCase));
 
-            var totalSquery = " ;SELECT COUNT(*) as TotalItems " + totalSql;
+            var totalQuery = " ;SELECT COUNT(*) as TotalItems " + totalSql;
             return string.Format(" OFFSET {0} ROWS FETCH NEXT {1} ROWS ONLY; ", currentPage * itemsPerPage, itemsPerPage) +
-                totalSquery;
+                totalQuery;
         }
         #endregion Paging
 
@@ -1758,17 +1754,17 @@ namespace Welsalor.DbManager
 
             foreach (PropertyInfo property in SqlUtils.GetProperties(t).Where(p => p.GetCustomAttributes(typeof(DbLoadedPropertyByForeignKey), false).FirstOrDefault() != null))
             {
-                var attrPForeign = property.GetCustomAttributes(typeof(DbLoadedPropertyByForeignKey), false).FirstOrDefault();
-                var attrPrimForeign = attrPForeign as DbLoadedPropertyByForeignKey;
+                var attrForeign = property.GetCustomAttributes(typeof(DbLoadedPropertyByForeignKey), false).FirstOrDefault();
+                var foreignAttribute = attrForeign as DbLoadedPropertyByForeignKey;
 
-                append.AppendLine(", " + attrPrimForeign.GetSelectSql(mainTableName));                
+                append.AppendLine(", " + foreignAttribute.GetSelectSql(mainTableName));                
             }
 
             foreach (PropertyInfo property in SqlUtils.GetProperties(t).Where(p => p.GetCustomAttributes(typeof(DbLoadedPropertyBySql), false).FirstOrDefault() != null))
             {
-                var attrPForeign = property.GetCustomAttributes(typeof(DbLoadedPropertyBySql), false).FirstOrDefault();
-                var attrPrimForeign = attrPForeign as DbLoadedPropertyBySql;
-                append.AppendLine(", " + attrPrimForeign.GetSelectSql());
+                var attrSql = property.GetCustomAttributes(typeof(DbLoadedPropertyBySql), false).FirstOrDefault();
+                var sqlAttribute = attrSql as DbLoadedPropertyBySql;
+                append.AppendLine(", " + sqlAttribute.GetSelectSql());
             }
             return append.ToString();
         }
@@ -1783,14 +1779,14 @@ namespace Welsalor.DbManager
             PropertyInfo[] properties = SqlUtils.GetProperties(typeof(T));
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                string entityName = reader.GetName(i);
+                string columnName = reader.GetName(i);
                 PropertyInfo prop =
                     properties.FirstOrDefault(
                         p =>
                             p.GetCustomAttributes(typeof(DbPropertyAttribute), false).FirstOrDefault() != null &&
                             ((DbPropertyAttribute)
                                 p.GetCustomAttributes(typeof(DbPropertyAttribute), false)
-                                    .FirstOrDefault()).ColumnName.Equals(entityName, StringComparison.OrdinalIgnoreCase)
+                                    .FirstOrDefault()).ColumnName.Equals(columnName, StringComparison.OrdinalIgnoreCase)
                         );
 
                 if (prop == null)
@@ -1801,7 +1797,7 @@ namespace Welsalor.DbManager
                                 p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false)
                                     .FirstOrDefault() != null && ((DbPrimaryPropertyAttribute)
                                         p.GetCustomAttributes(typeof(DbPrimaryPropertyAttribute), false).FirstOrDefault())
-                                        .ColumnName.Equals(entityName, StringComparison.OrdinalIgnoreCase));
+                                        .ColumnName.Equals(columnName, StringComparison.OrdinalIgnoreCase));
                 }
 
                 if (prop == null)
@@ -1812,7 +1808,7 @@ namespace Welsalor.DbManager
                                 p.GetCustomAttributes(typeof(DbLoadedPropertyByForeignKey), false)
                                     .FirstOrDefault() != null && ((DbLoadedPropertyByForeignKey)
                                         p.GetCustomAttributes(typeof(DbLoadedPropertyByForeignKey), false).FirstOrDefault())
-                                        .PropertyName.Equals(entityName, StringComparison.OrdinalIgnoreCase));
+                                        .PropertyName.Equals(columnName, StringComparison.OrdinalIgnoreCase));
                 }
 
                 if (prop == null)
@@ -1823,7 +1819,7 @@ namespace Welsalor.DbManager
                                 p.GetCustomAttributes(typeof(DbLoadedPropertyBySql), false)
                                     .FirstOrDefault() != null && ((DbLoadedPropertyBySql)
                                         p.GetCustomAttributes(typeof(DbLoadedPropertyBySql), false)
-                                            .FirstOrDefault()).ColumnName.Equals(entityName, StringComparison.OrdinalIgnoreCase));
+                                            .FirstOrDefault()).ColumnName.Equals(columnName, StringComparison.OrdinalIgnoreCase));
                 }
 
                 if (prop != null)
@@ -1854,13 +1850,13 @@ namespace Welsalor.DbManager
             if (sManagerProp != null) sManagerProp.SetValue(entity, this);
         }
 
-        private void FillProperties2<T>(T entity, SqlDataReader reader, ObjectPropertyContainer container)
+        private void FillPropertiesByContainer<T>(T entity, SqlDataReader reader, ObjectPropertyContainer container)
         {
             PropertyInfo[] properties = SqlUtils.GetProperties(typeof(T));
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                string entityName = reader.GetName(i);
-                PropertyInfo prop = container.GetPropertyByColumnName(entityName);
+                string columnName = reader.GetName(i);
+                PropertyInfo prop = container.GetPropertyByColumnName(columnName);
 
                 if (prop != null)
                 {
