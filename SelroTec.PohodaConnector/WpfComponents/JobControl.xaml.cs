@@ -23,7 +23,7 @@ namespace SelroTec.PohodaConnector.WpfComponents
                 LblId.Content = "ID";
                 LblResult.Content = "Stav";
                 LblProcessed.Content = "Datum";
-                LblZS.Content = "Modul";
+                LblModuleName.Content = "Modul";
                 LblTypeName.Content = "Typ";
                 BtnNavigateDetail.Visibility = Visibility.Hidden;
                 return;
@@ -34,7 +34,7 @@ namespace SelroTec.PohodaConnector.WpfComponents
             // value.
             LblResult.Content = pohodaJob.HasError ? "Při importu nastala chyba." : "";
             LblProcessed.Content = "Čekající";
-            LblZS.Content = pohodaJob.ModuleName;
+            LblModuleName.Content = pohodaJob.ModuleName;
             LblTypeName.Content = pohodaJob.TypeName;
 
             if (pohodaJob.Processed.HasValue)
